@@ -8,8 +8,6 @@ using System.Collections;
 
 namespace Babel
 {
-	public delegate void OnScrollChangedDelegate();
-
 	/// <summary>
 	/// Editor surface that draws the tower on an unzoomed back buffer, then scales it by Zoom onto
 	/// the control. It also records edit actions so they can be undone.
@@ -412,6 +410,30 @@ namespace Babel
 				return true;
 			else
 				return CheckMaxLen(selX, selY, mousePosX, mousePosY);
+		}
+
+		/// <summary>
+		/// A right press on the selection starts dragging it (a copy in copy mode); any other
+		/// right press starts a selection rectangle. Both are in design units.
+		/// </summary>
+		protected override void OnMouseDown(MouseEventArgs e)
+		{
+			if (!simulating && e.Button == MouseButtons.Right)
+			{
+				float mouseX = e.X, mouseY = e.Y;
+				TranslateCoords(ref mouseX, ref mouseY);
+				if (selConns.Count > 0 && Tower.FindConnector(mouseX, mouseY, 10, selConns) != null)
+				{
+					dragMode = copyMode ? DragMode.Copy : DragMode.Move;
+					dragX = dragY = 0;
+					// OnMouseMove measures the drag in grid steps from this node.
+					mousePosX = (int)Math.Round((double)(mouseX / designGridSize));
+					mousePosY = (int)Math.Round((double)(mouseY / designGridSize));
+				}
+				else
+					selRectStart = new Point((int)mouseX, (int)mouseY);
+			}
+			base.OnMouseDown(e);
 		}
 
 		protected override void OnMouseUp(MouseEventArgs e)

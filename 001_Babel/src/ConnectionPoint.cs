@@ -100,6 +100,20 @@ namespace Babel
         {
         }
 
+        /// <summary>
+        /// Vytvoreni bodu na pozici X,Y.
+        /// </summary>
+        /// <param name="X">X - ova souradnice.</param>
+        /// <param name="Y">Y - ova souradnice.</param>
+        /// <param name="Pinned">Je bod pevny.</param>
+        public ConnectionPoint(float X, float Y, bool Pinned)
+        {
+            State = new PointState(X, Y);
+            this.Pinned = Pinned;
+            // Pet mezistavu, ktere pouziva BabelTower.Step.
+            AddStates = new PointState[5];
+        }
+
         #region Overriden operators
 
         #region Equals

@@ -636,6 +636,7 @@ namespace Babel
             {
                 FileStream EnvironmentStream=new FileStream(saveEditEnvironmentFileDialog.FileName,FileMode.Create,FileAccess.Write); 
                 System.Xml.XmlTextWriter TextWriter=new System.Xml.XmlTextWriter(EnvironmentStream,Encoding.ASCII); 
+                TextWriter.Formatting=System.Xml.Formatting.Indented;
                 TextWriter.WriteStartDocument(); 
                 BabelDisplay.EditEnvironment.Serialize(TextWriter);
                 TextWriter.WriteEndDocument();

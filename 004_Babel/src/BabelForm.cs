@@ -15,6 +15,7 @@ namespace Babel
 		/// Kept as a class so the P/Invoke passes it by reference. cbSize 60 is fifteen 4-byte
 		/// fields, the layout with 32-bit pointers.
 		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
 		internal sealed class SHELLEXECUTEEX 
 		{
 			public UInt32 cbSize = 60;
@@ -264,7 +265,9 @@ namespace Babel
 			this.menuItemMore.MenuItems.Add(this.menuItem3);
 			this.menuItemMore.Text = "More";
 			this.menuItem1.Text = "Babel Web!!!";
+			this.menuItem1.Click += new System.EventHandler(this.menuItemBabelWeb_Click);
 			this.menuItem3.Text = "&About";
+			this.menuItem3.Click += new System.EventHandler(this.menuItemAbout_Click);
 			this.menuItemUndo.Text = "Undo";
 			this.menuItemUndo.Click += new System.EventHandler(this.menuItemUndo_Click);
 			this.ClientSize = new System.Drawing.Size(240, 293);

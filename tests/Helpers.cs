@@ -43,6 +43,37 @@ namespace BabelTests
 	}
 
 	/// <summary>
+	/// Opens the programs' forms and runs their menu items through file dialogs.
+	/// </summary>
+	static class Forms
+	{
+		public static T Open<T>(T Form) where T : Form
+		{
+			Form.Show();
+			Application.DoEvents();
+			return Form;
+		}
+
+		public static BabelDisplay Display(Form Form)
+		{
+			return Private.Get<BabelDisplay>(Form, "BabelDisplay");
+		}
+
+		/// <summary>
+		/// Points the named file dialog at a file, then runs the menu item, pressing Button in the
+		/// dialog and then the Answers of any message boxes.
+		/// </summary>
+		public static void ThroughDialog(Form Form, string Item, string Dialog, string File, string Button, params string[] Answers)
+		{
+			Private.Get<FileDialog>(Form, Dialog).FileName = File;
+			string[] buttons = new string[Answers.Length + 1];
+			buttons[0] = Button;
+			Answers.CopyTo(buttons, 1);
+			Dialogs.Answer(() => Private.Click(Form, Item), buttons);
+		}
+	}
+
+	/// <summary>
 	/// Answers the modal dialogs that a call opens, each with the next button text, and keeps
 	/// what each one said.
 	/// </summary>
@@ -60,10 +91,19 @@ namespace BabelTests
 			{
 				foreach (Form f in new ArrayList(Application.OpenForms))
 				{
-					if (f.Modal && f.Visible && answers.Count > 0 && Press(f, answers.Peek()))
+					if (!f.Modal || !f.Visible)
+						continue;
+					FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+					string said = f.Text + ": " + (text == null ? "" : text.GetValue(f));
+					// A dialog that no answer is left for is cancelled, so the test goes on to fail.
+					if (answers.Count == 0)
 					{
-						FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-						Seen.Add(f.Text + ": " + (text == null ? "" : text.GetValue(f)));
+						Seen.Add(said);
+						f.DialogResult = DialogResult.Cancel;
+					}
+					else if (Press(f, answers.Peek()))
+					{
+						Seen.Add(said);
 						answers.Dequeue();
 					}
 				}

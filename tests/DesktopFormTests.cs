@@ -1,0 +1,219 @@
+extern alias Desktop;
+using System;
+using System.IO;
+using System.Windows.Forms;
+using Babel;
+using Xunit;
+using DesktopForm = Desktop::Babel.BabelForm;
+
+namespace BabelTests
+{
+	/// <summary>
+	/// The desktop program's form, through its menus, handlers and dialogs.
+	/// </summary>
+	public class DesktopFormTests
+	{
+		[Fact]
+		public void StartOpensTheArgumentsTowerOrEnvironment()
+		{
+			string tower = Data.TowerFile(Data.Folder());
+			using (DesktopForm form = Forms.Open(new DesktopForm(tower)))
+			{
+				Assert.Equal(6, form.Menu.MenuItems.Count);
+				Assert.Equal(3, Forms.Display(form).Tower.Connectors.Count);
+				Assert.Equal(2, Forms.Display(form).EditEnvironment.ConstPoints.Count);
+			}
+			using (DesktopForm form = Forms.Open(new DesktopForm(Path.ChangeExtension(tower, ".xgr"))))
+			{
+				Assert.Empty(Forms.Display(form).Tower.Connectors);
+				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
+			}
+			using (DesktopForm form = Forms.Open(new DesktopForm(Path.ChangeExtension(tower, ".txt"))))
+			{
+				Assert.Empty(Forms.Display(form).EditEnvironment.ConstPoints);
+			}
+		}
+
+		[Fact]
+		public void SaveNewAndOpenTower()
+		{
+			string folder = Data.Folder();
+			string saved = Path.Combine(folder, "saved.xtw");
+			using (DesktopForm form = Forms.Open(new DesktopForm(Data.TowerFile(folder))))
+			{
+				// The tower has no file of its own yet, so Save asks where.
+				Forms.ThroughDialog(form, "menuItemSave", "saveTowerFileDialog", saved, "Save");
+				Dialogs.Answer(() => Private.Click(form, "menuItemNewTower"), "Yes");
+				Assert.Equal("Warning: Do you want to erase this tower?", Dialogs.Seen[0]);
+				Assert.Empty(Forms.Display(form).Tower.Connectors);
+				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
+
+				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", saved, "Open");
+				Assert.Equal(3, Forms.Display(form).Tower.Connectors.Count);
+				Assert.Equal(7, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
+
+				// A tower whose environment is not beside it is not opened.
+				string lost = Path.Combine(Data.Folder(), "lost.xtw");
+				File.Copy(saved, lost);
+				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", lost, "Open", "OK");
+				Assert.Equal("Error: Environment not found. Environment and tower must be in the same folder.", Dialogs.Seen[1]);
+				Assert.Equal(3, Forms.Display(form).Tower.Connectors.Count);
+			}
+		}
+
+		[Fact]
+		public void SavedEnvironmentOpensAgain()
+		{
+			string folder = Data.Folder();
+			string saved = Path.Combine(folder, "saved.xgr");
+			using (DesktopForm form = Forms.Open(new DesktopForm(Data.TowerFile(folder))))
+			{
+				Forms.ThroughDialog(form, "menuItemSaveEditEnvironment", "saveEditEnvironmentFileDialog", saved, "Save");
+				Assert.Equal(3, Forms.Display(form).Tower.Connectors.Count);
+				Forms.ThroughDialog(form, "menuItemOpenEditEnvironment", "openEditEnvironmentFileDialog", saved, "Open");
+				Assert.Empty(Forms.Display(form).Tower.Connectors);
+				Assert.Equal(2, Forms.Display(form).EditEnvironment.ConstPoints.Count);
+				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
+				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel rope").OriginalCount);
+			}
+		}
+
+		[Fact]
+		public void SimulationRunsAndGivesTheBuiltTowerBack()
+		{
+			using (DesktopForm form = Forms.Open(new DesktopForm("")))
+			{
+				Private.Click(form, "menuItemUltraFast");
+				Assert.False(Forms.Display(form).Simulating);
+			}
+			using (DesktopForm form = Forms.Open(new DesktopForm(Data.TowerFile(Data.Folder()))))
+			{
+				BabelDisplay display = Forms.Display(form);
+				Private.Click(form, "menuItemUltraFast");
+				Assert.True(display.Simulating);
+				Private.Call(form, "timerMain_Tick", null, EventArgs.Empty);
+				Assert.Equal(146, display.SimulationTimeLeft, 1);
+				Assert.NotNull(display.Tower.FindConnectionPoint(140, 340, 10));
+				Assert.Null(display.Tower.FindConnectionPoint(140, 340, 0.0001f));
+
+				Private.Click(form, "menuItemPause");
+				Assert.False(Private.Get<Timer>(form, "timerMain").Enabled);
+				Private.Call(form, "timerMain_Tick", null, EventArgs.Empty);
+				Assert.Equal(146, display.SimulationTimeLeft, 1);
+
+				Private.Click(form, "menuItemNormal");
+				display.SimulationTimeLeft = 0;
+				Dialogs.Answer(() => Private.Call(form, "timerMain_Tick", null, EventArgs.Empty), "OK");
+				Assert.StartsWith("Simulation result: Tower height 5", Dialogs.Seen[0]);
+				Assert.False(display.Simulating);
+				Assert.NotNull(display.Tower.FindConnectionPoint(140, 340, 0.0001f));
+
+				// Stop ends a run early the same way.
+				Private.Click(form, "menuItemSlow");
+				Private.Call(form, "timerMain_Tick", null, EventArgs.Empty);
+				Private.Click(form, "menuItemStop");
+				Assert.False(display.Simulating);
+				Assert.NotNull(display.Tower.FindConnectionPoint(140, 340, 0.0001f));
+			}
+		}
+
+		[Fact]
+		public void ShowMaterialsAndZoom()
+		{
+			using (DesktopForm form = Forms.Open(new DesktopForm("")))
+			{
+				Private.Click(form, "menuItemMaterials");
+				Assert.True(Forms.Display(form).ShowMaterials);
+				Assert.True(Private.Get<ToolBarButton>(form, "toolBarButtonShowMaterials").Pushed);
+				Private.Click(form, "menuItemMaterials");
+				Assert.False(Forms.Display(form).ShowMaterials);
+
+				Private.Click(form, "menuItemZoom150");
+				Assert.Equal(1.5f, Forms.Display(form).Zoom);
+				// The toolbar's drop-down holds copies of the zoom items.
+				ToolBarButton zoom = Private.Get<ToolBarButton>(form, "toolBarButtonZoom");
+				((ContextMenu)zoom.DropDownMenu).MenuItems[0].PerformClick();
+				Assert.Equal(0.3f, Forms.Display(form).Zoom);
+				Assert.True(Private.Get<MenuItem>(form, "menuItemZoom30").Checked);
+				Assert.False(Private.Get<MenuItem>(form, "menuItemZoom150").Checked);
+			}
+		}
+
+		[Fact]
+		public void AboutBoxOpensAndOkClosesIt()
+		{
+			using (DesktopForm form = Forms.Open(new DesktopForm("")))
+			{
+				Dialogs.Answer(() => Private.Click(form, "menuItemAbout"), "OK");
+				Assert.Equal("About: ", Dialogs.Seen[0]);
+			}
+		}
+
+		[Fact]
+		public void BabelWebOpensTheSiteInTheBrowser()
+		{
+			using (DesktopForm form = Forms.Open(new DesktopForm("")))
+			{
+				Assert.Equal("http://towers.example/Babel.aspx", Browser.Opened(() => Private.Click(form, "menuItemBabelWeb")));
+			}
+		}
+
+		[Fact]
+		public void UploadSendsTheTowerXml()
+		{
+			string uploads = Data.Folder();
+			System.Environment.SetEnvironmentVariable("BABEL_UPLOAD_DIR", uploads);
+			using (DesktopForm form = Forms.Open(new DesktopForm("")))
+			{
+				Dialogs.Answer(() => Private.Click(form, "menuItemUpload"), "OK");
+				Assert.Equal("Upload: Please add connectors first", Dialogs.Seen[0]);
+			}
+			using (DesktopForm form = Forms.Open(new DesktopForm(Data.TowerFile(Data.Folder()))))
+			{
+				Private.Click(form, "menuItemUpload");
+			}
+			string sent = File.ReadAllText(Path.Combine(uploads, "UNNAMED.xtw"));
+			Assert.Contains("<Environment>test.xgr</Environment>", sent);
+			Assert.Equal(3, sent.Split(new string[] { "<Steel>" }, StringSplitOptions.None).Length - 1);
+		}
+
+		[Fact]
+		public void QuitAsksToSaveTheTower()
+		{
+			DesktopForm form = Forms.Open(new DesktopForm(Data.TowerFile(Data.Folder())));
+			Dialogs.Answer(() => Private.Click(form, "menuItemQuit"), "Cancel");
+			Assert.Equal("Save: Save tower?", Dialogs.Seen[0]);
+			Assert.True(form.Visible);
+			Dialogs.Answer(() => Private.Click(form, "menuItemQuit"), "No");
+			Assert.False(form.Visible);
+		}
+	}
+
+	/// <summary>
+	/// A browser in place of the stand-in for one call: an iexplore.exe first on PATH that notes
+	/// the address it is given.
+	/// </summary>
+	static class Browser
+	{
+		public static string Opened(System.Action Call)
+		{
+			string folder = Data.Folder();
+			string noted = Path.Combine(folder, "opened");
+			File.WriteAllText(Path.Combine(folder, "iexplore.exe"), "#!/bin/sh\necho \"$*\" > " + noted + "\n");
+			System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(folder, "iexplore.exe")).WaitForExit();
+			string path = System.Environment.GetEnvironmentVariable("PATH");
+			System.Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+			try
+			{
+				Call();
+				for (int i = 0; i < 100 && !File.Exists(noted); i++)
+					System.Threading.Thread.Sleep(50);
+				return File.ReadAllText(noted).Trim();
+			}
+			finally
+			{
+				System.Environment.SetEnvironmentVariable("PATH", path);
+			}
+		}
+	}
+}

@@ -78,12 +78,14 @@ namespace BabelTests
 		[Fact]
 		public void NativeStepMatchesTheManagedStep()
 		{
-			BabelTower native = Data.Triangle(Data.Environment(5));
-			Data.Add(native, "Steel", 140, 340, 180, 300);
-			Data.Add(native, "Steel rope", 180, 300, 160, 400);
-			BabelTower managed = Data.Triangle(Data.Environment(5));
-			Data.Add(managed, "Steel", 140, 340, 180, 300);
-			Data.Add(managed, "Steel rope", 180, 300, 160, 400);
+			Func<BabelTower> build = delegate
+			{
+				BabelTower tower = Data.Triangle(Data.Environment(5));
+				Data.Add(tower, "Steel", 140, 340, 180, 300);
+				Data.Add(tower, "Steel rope", 180, 300, 160, 400);
+				return tower;
+			};
+			BabelTower native = build(), managed = build();
 			typeof(BabelTower).GetField("UseComputingCore", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(managed, false);
 
 			Simulate(native, 200);

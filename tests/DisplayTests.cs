@@ -131,7 +131,7 @@ namespace BabelTests
 			// The connector under the mouse is marked, then a right click removes it.
 			display.Key(Keys.Delete);
 			display.Move(130, 401, MouseButtons.None);
-			Assert.NotNull(typeof(BabelDisplay).GetField("selConn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(display));
+			Assert.NotNull(Private.Get<Connector>(display, "selConn"));
 			display.RightClick(130, 401);
 			Assert.False(display.Has(100, 400, 160, 400));
 			Assert.Equal(2, display.Tower.Connectors.Count);
@@ -147,7 +147,7 @@ namespace BabelTests
 			display.RightClick(200, 200);
 			// Around the left and the top point: only the left side lies inside.
 			display.RightDrag(90, 330, 150, 410);
-			Assert.Single((System.Collections.ArrayList)typeof(BabelDisplay).GetField("selConns", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(display));
+			Assert.Single(Private.Get<System.Collections.ArrayList>(display, "selConns"));
 			display.RightDrag(90, 330, 170, 410);
 			display.Key(Keys.Delete);
 			Assert.Empty(display.Tower.Connectors);

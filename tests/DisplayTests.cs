@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using Babel;
 using Xunit;
@@ -78,6 +80,25 @@ namespace BabelTests
 			RightClick(100, 400); RightClick(160, 400);
 			RightClick(100, 400); RightClick(140, 340);
 			RightClick(160, 400); RightClick(140, 340);
+		}
+	}
+
+	/// <summary>
+	/// Keeps the thread of every OnMouseMove, the edge scrolling's synthetic ones included.
+	/// </summary>
+	class ThreadDisplay : TestDisplay
+	{
+		public ThreadDisplay(EditEnvironment Environment) : base(Environment)
+		{
+		}
+
+		public List<int> MoveThreads = new List<int>();
+
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			lock (MoveThreads)
+				MoveThreads.Add(Thread.CurrentThread.ManagedThreadId);
+			base.OnMouseMove(e);
 		}
 	}
 
@@ -210,6 +231,30 @@ namespace BabelTests
 			Assert.Equal(-1400, display.AutoScrollPosition.Y);
 			display.Key(Keys.Home);
 			Assert.Equal(0, display.AutoScrollPosition.Y);
+		}
+
+		[Fact]
+		public void RightDragAtTheTopEdgeScrollsOnTheDisplaysThread()
+		{
+			ThreadDisplay display = new ThreadDisplay(Data.Environment(5));
+			display.AutoScroll = true;
+			display.AutoScrollMinSize = new Size(1000, 2000);
+			display.AutoScrollPosition = new Point(0, 400);
+			int thread = Thread.CurrentThread.ManagedThreadId;
+			// The scrolling's own moves read the pointer, which is held within scrollMargin of the top.
+			Cursor.Position = display.PointToScreen(new Point(300, 5));
+			display.Down(300, 300);
+			display.Move(300, 5, MouseButtons.Right);
+			DateTime end = DateTime.Now.AddSeconds(2);
+			while (DateTime.Now < end && display.AutoScrollPosition.Y < -360)
+			{
+				Application.DoEvents();
+				Thread.Sleep(10);
+			}
+			display.Up(300, 5);
+			Assert.True(display.AutoScrollPosition.Y >= -360);
+			Assert.True(display.MoveThreads.Count > 2);
+			Assert.All(display.MoveThreads, id => Assert.Equal(thread, id));
 		}
 	}
 }

@@ -727,9 +727,15 @@ namespace Babel
 		/// <summary>
 		/// One step scrolls one grid cell in screen pixels. The synthetic mouse move lets a drag or
 		/// selection follow the content as it scrolls.
+		/// The timer calls it off the control's thread, so it hands itself on to that thread.
 		/// </summary>
 		protected void ScrollCallback(Object Arg)
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new TimerCallback(ScrollCallback), new object[] {Arg});
+				return;
+			}
 			int delta = (int)(designGridSize * zoom);
 			switch (scrollDirection)
 			{

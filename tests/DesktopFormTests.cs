@@ -32,6 +32,14 @@ namespace BabelTests
 			{
 				Assert.Empty(Forms.Display(form).EditEnvironment.ConstPoints);
 			}
+			// A missing tower is reported, and the window opens all the same.
+			DesktopForm missing = null;
+			Dialogs.Answer(() => missing = new DesktopForm(Path.Combine(Data.Folder(), "missing.xtw")), "OK");
+			Assert.StartsWith("Error: System.IO.FileNotFoundException", Dialogs.Seen[0]);
+			using (Forms.Open(missing))
+			{
+				Assert.Empty(Forms.Display(missing).Tower.Connectors);
+			}
 		}
 
 		[Fact]
@@ -58,6 +66,21 @@ namespace BabelTests
 				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", lost, "Open", "OK");
 				Assert.Equal("Error: Environment not found. Environment and tower must be in the same folder.", Dialogs.Seen[1]);
 				Assert.Equal(3, Forms.Display(form).Tower.Connectors.Count);
+
+				// After Save As, Save writes to the file saved as, not to the one opened.
+				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", saved, "Open");
+				string opened = File.ReadAllText(saved);
+				string other = Path.Combine(folder, "other.xtw");
+				Forms.ThroughDialog(form, "menuItemSaveAs", "saveTowerFileDialog", other, "Save");
+				BabelTower tower = Forms.Display(form).Tower;
+				tower.RemovePoint(tower.FindConnectionPoint(140, 340, 1), null);
+				Dialogs.Answer(() => Private.Click(form, "menuItemSave"));
+				Assert.Equal(opened, File.ReadAllText(saved));
+				Assert.NotEqual(opened, File.ReadAllText(other));
+				// Nor does it write to a tower that failed to open: it asks where (cancelled here).
+				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", lost, "Open", "OK");
+				Dialogs.Answer(() => Private.Click(form, "menuItemSave"));
+				Assert.Equal(opened, File.ReadAllText(lost));
 			}
 		}
 
@@ -75,6 +98,16 @@ namespace BabelTests
 				Assert.Equal(2, Forms.Display(form).EditEnvironment.ConstPoints.Count);
 				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
 				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel rope").OriginalCount);
+
+				// Tools come only from assemblies in the program's folder, not from one the file
+				// names elsewhere.
+				string elsewhere = Path.Combine(folder, "BabelCore.dll");
+				File.Copy(typeof(BabelTower).Assembly.Location, elsewhere);
+				string outside = Path.Combine(folder, "outside.xgr");
+				File.WriteAllText(outside, File.ReadAllText(saved).Replace(">BabelCore.dll<", ">" + elsewhere + "<"));
+				Forms.ThroughDialog(form, "menuItemOpenEditEnvironment", "openEditEnvironmentFileDialog", outside, "Open", "OK");
+				Assert.StartsWith("Error: System.IO.FileLoadException", Dialogs.Seen[1]);
+				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
 			}
 		}
 

@@ -38,9 +38,34 @@ namespace BabelTests
 				Assert.Empty(Forms.Display(form).Tower.Connectors);
 				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", saved, "Open");
 				Assert.Equal(3, Forms.Display(form).Tower.Connectors.Count);
+
+				// After Save As, Save writes to the file saved as, not to the one opened; nor to a
+				// tower that failed to open.
+				string opened = File.ReadAllText(saved);
+				string other = Path.Combine(folder, "other.xtw");
+				Forms.ThroughDialog(form, "menuItemSaveAs", "saveTowerFileDialog", other, "Save");
+				BabelTower tower = Forms.Display(form).Tower;
+				tower.RemovePoint(tower.FindConnectionPoint(140, 340, 1), null);
+				Dialogs.Answer(() => Private.Click(form, "menuItemSave"));
+				Assert.Equal(opened, File.ReadAllText(saved));
+				Assert.NotEqual(opened, File.ReadAllText(other));
+				string lost = Path.Combine(Data.Folder(), "lost.xtw");
+				File.Copy(saved, lost);
+				Forms.ThroughDialog(form, "menuItemOpenTower", "openTowerFileDialog", lost, "Open", "OK");
+				Dialogs.Answer(() => Private.Click(form, "menuItemSave"));
+				Assert.Equal(opened, File.ReadAllText(lost));
+
 				Forms.ThroughDialog(form, "menuItemOpenEditEnvironment", "openEditEnvironmentFileDialog", Path.Combine(folder, "test.xgr"), "Open");
 				Assert.Empty(Forms.Display(form).Tower.Connectors);
 				Assert.Equal(2, Forms.Display(form).EditEnvironment.ConstPoints.Count);
+			}
+			// A missing tower is reported, and the form opens all the same.
+			PocketForm missing = null;
+			Dialogs.Answer(() => missing = new PocketForm(Path.Combine(folder, "missing.xtw")), "OK");
+			Assert.StartsWith("Error: System.IO.FileNotFoundException", Dialogs.Seen[0]);
+			using (Forms.Open(missing))
+			{
+				Assert.Empty(Forms.Display(missing).Tower.Connectors);
 			}
 		}
 

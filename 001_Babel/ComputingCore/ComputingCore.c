@@ -152,8 +152,9 @@ void Init(float *F, float *G, float *LowestPoint, int NewPointCount, unsigned ch
 	memcpy(Connectors, NewConnectors, ConnectorCount * sizeof(ConnectorRecord));
 }
 
-/* Four force evaluations, the first three each from the start state moved by half a step,
-   combined 1/6, 1/3, 1/3, 1/6 into the velocity; then damping, the move and the breaking rules. */
+/* Four force evaluations, the second and third from the start state moved by half a step, the
+   fourth by a whole step, combined 1/6, 1/3, 1/3, 1/6 into the velocity; then damping, the move
+   and the breaking rules. */
 void Calculate(float *Step)
 {
 	float H = *Step;
@@ -169,10 +170,11 @@ void Calculate(float *Step)
 			Points[i] = Start[i];
 			if (s < 3)
 			{
-				Points[i].X += Stages[s][i].X * H * 0.5F;
-				Points[i].Y += Stages[s][i].Y * H * 0.5F;
-				Points[i].VX += Stages[s][i].VX * H * 0.5F;
-				Points[i].VY += Stages[s][i].VY * H * 0.5F;
+				float Part = s < 2 ? 0.5F : 1;
+				Points[i].X += Stages[s][i].X * H * Part;
+				Points[i].Y += Stages[s][i].Y * H * Part;
+				Points[i].VX += Stages[s][i].VX * H * Part;
+				Points[i].VY += Stages[s][i].VY * H * Part;
 			}
 		}
 	}

@@ -134,7 +134,12 @@ namespace Babel
 				if (lowestEnvironmentPoint == 0)
 					lowestEnvironmentPoint = fullSize.Height;
 				if (value.Width > 0 && value.Height > 0)
-					backBuffer = new Bitmap(fullSize.Width + backMargin, fullSize.Height + backMargin, CreateGraphics());
+				{
+					if (backBuffer != null)
+						backBuffer.Dispose();
+					using (Graphics g = CreateGraphics())
+						backBuffer = new Bitmap(fullSize.Width + backMargin, fullSize.Height + backMargin, g);
+				}
 			}
 		}
 		public float Zoom
@@ -256,7 +261,8 @@ namespace Babel
 			Font font = new Font("Arial", 9, FontStyle.Bold);
 
 			//Clear the backgroung
-			g.FillRectangle(new SolidBrush(BackColor), 0, 0, fullSize.Width + backMargin, fullSize.Height + backMargin);
+			using (SolidBrush back = new SolidBrush(BackColor))
+				g.FillRectangle(back, 0, 0, fullSize.Width + backMargin, fullSize.Height + backMargin);
 			// This offset matches the backMargin added to the buffer size, so ellipses drawn at
 			// coordinate 0 are not cut off.
 			g.TranslateTransform(5, 5);
@@ -332,6 +338,14 @@ namespace Babel
 					g.DrawEllipse(yellow, (int)(conn.B.State.X - 4), (int)(conn.B.State.Y - 4), 9, 9);
 				}
 			}
+			blue.Dispose();
+			seaGreen.Dispose();
+			firebrick.Dispose();
+			red.Dispose();
+			yellow.Dispose();
+			br.Dispose();
+			redbr.Dispose();
+			font.Dispose();
 		}
 		
 		/// <summary>
@@ -366,9 +380,13 @@ namespace Babel
 			// Only the area outside the stretched buffer is filled with the background.
 			// OnPaintBackground is empty so the buffer area is not painted twice.
 			e.Graphics.SetClip(destRect, CombineMode.Exclude);
-			e.Graphics.FillRectangle(new SolidBrush(BackColor), e.ClipRectangle);
+			using (SolidBrush back = new SolidBrush(BackColor))
+				e.Graphics.FillRectangle(back, e.ClipRectangle);
 			e.Graphics.ResetClip();
 			e.Graphics.DrawImage(backBuffer,destRect , 0, 0, fullSize.Width + backMargin, fullSize.Height + backMargin, GraphicsUnit.Pixel);
+			backGraph.Dispose();
+			br.Dispose();
+			font.Dispose();
 		}
 		/// <summary>
 		/// Converts client pixels to design units. AutoScrollPosition is negative when scrolled, so

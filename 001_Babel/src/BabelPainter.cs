@@ -23,7 +23,8 @@ namespace Babel
                         {
                             // Material view uses each connector's own colour at width 5; broken
                             // connectors are skipped in both views.
-                            g.DrawLine(new Pen(c1.Color, 5), (int)(c1.A.State.X * Zoom), (int)(c1.A.State.Y * Zoom), (int)(c1.B.State.X * Zoom), (int)(c1.B.State.Y * Zoom));
+                            using (Pen p1 = new Pen(c1.Color, 5))
+                                g.DrawLine(p1, (int)(c1.A.State.X * Zoom), (int)(c1.A.State.Y * Zoom), (int)(c1.B.State.X * Zoom), (int)(c1.B.State.Y * Zoom));
                         }
                         else
                         {
@@ -38,6 +39,7 @@ namespace Babel
                             Pen p1 = new Pen(Color.FromArgb(colorint, 255 - colorint, 0), 5);
 
                             g.DrawLine(p1, (int)(c1.A.State.X * Zoom), (int)(c1.A.State.Y * Zoom), (int)(c1.B.State.X * Zoom), (int)(c1.B.State.Y * Zoom));
+                            p1.Dispose();
                         }
                     }
                 }
@@ -59,13 +61,17 @@ namespace Babel
                 {
                     if (ShowNumbers)
                     {
-                        // Label position is not multiplied by Zoom, unlike the dot drawn below it.
-                        g.DrawString(p1.State.ToString() + " M:" + p1.M, f, sb, (int)p1.State.X, (int)p1.State.Y);
+                        // The label is placed at the zoomed joint, as the dot drawn below it.
+                        g.DrawString(p1.State.ToString() + " M:" + p1.M, f, sb, (int)(p1.State.X * Zoom), (int)(p1.State.Y * Zoom));
                     }
                     // Joints are drawn after struts and ground points so the dots sit on top.
                     g.FillEllipse(c, (int)(p1.State.X * Zoom) - 1, (int)(p1.State.Y * Zoom) - 1, 3, 3);
                 }
             }
+            p.Dispose();
+            sb.Dispose();
+            c.Dispose();
+            f.Dispose();
         }
     }
 }

@@ -164,7 +164,8 @@ namespace Babel
 						ModifyForces(cp);
 						cp.AddStates[3] = CalculateNextState(cp.State, cp.M, 1);
 						cp.State = cp.AddStates[0];
-						cp.State.Add (cp.AddStates[3], Step*0.5F);
+						// The fourth evaluation is taken a whole step ahead.
+						cp.State.Add (cp.AddStates[3], Step);
 					}
 				}
 				foreach (Connector c in this.Connectors)

@@ -142,7 +142,8 @@ namespace Babel
         #region GetHashCode
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from the same coordinates that Equals compares.
+            return State.X.GetHashCode() ^ State.Y.GetHashCode();
         }
         #endregion
 

@@ -83,7 +83,8 @@ namespace Babel
 			this.A=A;
 			this.B=B;
             Broken = false;
-			if(OriginalLength>MaxLength){throw new ConnectorToLongException(MaxLength,OriginalLength);}
+			// The points are let go first, so they lose the mass that the setters gave them.
+			if(OriginalLength>MaxLength){this.A=this.B=null;throw new ConnectorToLongException(MaxLength,OriginalLength);}
 		}
         /// <summary>
         /// Vytvoreni prazdneho konektoru.

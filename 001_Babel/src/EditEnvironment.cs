@@ -297,9 +297,13 @@ namespace Babel
                 if (AssemblyName != null && TypeName != null)
                 {
                     Assembly asm = null;
+                    string Folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
+                    // Tool types are loaded only from assemblies in the program's own folder.
+                    if (!Path.GetFullPath(Path.Combine(Folder, AssemblyName)).StartsWith(Folder + Path.DirectorySeparatorChar))
+                        throw new FileLoadException("A tool's assembly must be in the program's folder.", AssemblyName);
                     if (!Path.IsPathRooted(AssemblyName))
                     {
-                        asm = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName), AssemblyName));
+                        asm = Assembly.LoadFrom(Path.Combine(Folder, AssemblyName));
                     }
                     else
                     {

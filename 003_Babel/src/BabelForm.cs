@@ -662,10 +662,12 @@ namespace Babel
 
         private void OpenTower(string TowerPath)
         {
-            Stream TowerStream=new FileStream(TowerPath,FileMode.Open,FileAccess.Read);
+            Stream TowerStream=null;
+            FileStream EnvironmentStream=null;
         
             try 
             {
+                TowerStream=new FileStream(TowerPath,FileMode.Open,FileAccess.Read);
                 System.Xml.XmlTextReader TextReader=new System.Xml.XmlTextReader(TowerStream);
                 // Stops the reader from resolving external references such as DTDs in the file.
                 TextReader.XmlResolver=null;
@@ -683,7 +685,7 @@ namespace Babel
                     EnvironmentFileName=Path.Combine(Path.GetDirectoryName(TowerPath),EnvironmentFileName);
                     if (File.Exists(EnvironmentFileName)) 
                     {
-                        FileStream EnvironmentStream=new FileStream(EnvironmentFileName,FileMode.Open,FileAccess.Read);
+                        EnvironmentStream=new FileStream(EnvironmentFileName,FileMode.Open,FileAccess.Read);
 
                         System.Xml.XmlTextReader EnvironmentReader=new System.Xml.XmlTextReader(EnvironmentStream);
                         EnvironmentReader.XmlResolver=null;
@@ -699,6 +701,8 @@ namespace Babel
                         // The stream is closed here because this early return skips the close at
                         // the end.
                         MessageBox.Show("Environment not found. Environment and tower must be in the same folder.","Error",MessageBoxButtons.OK,MessageBoxIcon.Error);
+                        // The tower shown is not this file's, so a later Save asks where to write.
+                        openTowerFileDialog.FileName="";
                         TowerStream.Close();
                         return; 
                     }              
@@ -709,13 +713,23 @@ namespace Babel
             catch (Babel.TooManyConnectorsUsed ex) 
             {
                 MessageBox.Show(ex.ToString(),"Error",MessageBoxButtons.OK,MessageBoxIcon.Error);
+                openTowerFileDialog.FileName="";
             }
             catch (Exception ex) 
             {
                 MessageBox.Show(ex.ToString(),"Error",MessageBoxButtons.OK,MessageBoxIcon.Error);
+                openTowerFileDialog.FileName="";
             }
 
-            TowerStream.Close();
+            if (TowerStream!=null)
+            {
+                TowerStream.Close();
+            }
+            // The environment stream is still open here only when reading it failed.
+            if (EnvironmentStream!=null)
+            {
+                EnvironmentStream.Close();
+            }
             BabelDisplay.Refresh();        
         }
 
@@ -775,6 +789,8 @@ namespace Babel
             if (saveTowerFileDialog.ShowDialog(this)==DialogResult.OK) 
             {
                 SaveTower(new FileStream(saveTowerFileDialog.FileName,FileMode.Create,FileAccess.Write)); 
+                // Later Saves go to the file saved as.
+                openTowerFileDialog.FileName=saveTowerFileDialog.FileName;
             }                       
         }
 

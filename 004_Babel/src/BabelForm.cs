@@ -357,10 +357,11 @@ namespace Babel
 		/// </summary>
 		private void OpenTower(string TowerPath)
 		{
-			// Opening the file is outside the try, so a failure here reaches the caller.
-			System.IO.Stream TowerStream = new System.IO.FileStream(TowerPath, System.IO.FileMode.Open,System.IO.FileAccess.Read);
+			System.IO.Stream TowerStream = null;
+			Stream EnvironmentStream = null;
 			try 
 			{
+				TowerStream = new System.IO.FileStream(TowerPath, System.IO.FileMode.Open,System.IO.FileAccess.Read);
 				XmlTextReader XmlReader = new XmlTextReader(TowerStream);
 				XmlReader.XmlResolver = null;
 				XmlReader.ReadStartElement();
@@ -371,7 +372,7 @@ namespace Babel
 					EnvironmentFileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(TowerPath),EnvironmentFileName);
 					if (System.IO.File.Exists(EnvironmentFileName)) 
 					{
-						Stream EnvironmentStream = new System.IO.FileStream(EnvironmentFileName, System.IO.FileMode.Open,System.IO.FileAccess.Read);
+						EnvironmentStream = new System.IO.FileStream(EnvironmentFileName, System.IO.FileMode.Open,System.IO.FileAccess.Read);
 						XmlTextReader EnvironmentXmlReader = new XmlTextReader(EnvironmentStream);
 						EnvironmentXmlReader.XmlResolver = null;
 						// The environment is loaded before the tower because
@@ -385,6 +386,8 @@ namespace Babel
 						// A missing environment aborts the load and leaves the current tower in
 						// place.
 						MessageBox.Show("Environment not found. Environment and tower must be in the same folder.","Error",MessageBoxButtons.OK, MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
+						// The tower shown is not this file's, so a later Save asks where to write.
+						openTowerFileDialog.FileName = "";
 						TowerStream.Close();
 						return;
 					}
@@ -394,12 +397,22 @@ namespace Babel
 			catch (TooManyConnectorsUsed ex) 
 			{
 				MessageBox.Show(ex.ToString(),"Error",MessageBoxButtons.OK, MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
+				openTowerFileDialog.FileName = "";
 			}
 			catch(Exception ex) 
 			{
 				MessageBox.Show(ex.ToString(),"Error",MessageBoxButtons.OK, MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
+				openTowerFileDialog.FileName = "";
 			}
-			TowerStream.Close();
+			if (TowerStream != null) 
+			{
+				TowerStream.Close();
+			}
+			// The environment stream is still open here only when reading it failed.
+			if (EnvironmentStream != null) 
+			{
+				EnvironmentStream.Close();
+			}
 			this.BabelDisplay.Refresh();
 		}
 
@@ -460,6 +473,8 @@ namespace Babel
 			if (saveTowerFileDialog.ShowDialog() == DialogResult.OK)
 			{
 				SaveTower(new System.IO.FileStream(saveTowerFileDialog.FileName, System.IO.FileMode.Create,System.IO.FileAccess.Write));
+				// Later Saves go to the file saved as.
+				openTowerFileDialog.FileName = saveTowerFileDialog.FileName;
 			}
 		}
 
@@ -679,9 +694,15 @@ namespace Babel
 			Marshal.Copy(Encoding.Unicode.GetBytes(Parameters), 0, Parameter, Size - 2);
 			ex.lpFile = File;
 			ex.lpParameters = Parameter;
-			if (ShellExecuteExCE(ex) == 0) throw new WinAPIException("Cannot Execute File");
-			LocalFreeCE(File);
-			LocalFreeCE(Parameter);
+			try 
+			{
+				if (ShellExecuteExCE(ex) == 0) throw new WinAPIException("Cannot Execute File");
+			}
+			finally 
+			{
+				LocalFreeCE(File);
+				LocalFreeCE(Parameter);
+			}
 			return ex.hProcess;
 		}
 

@@ -190,7 +190,7 @@ namespace BabelTests
 		}
 
 		/// <summary>
-		/// Writes the environment as 003's Save Edit Environment does, and the triangle as a .xtw
+		/// Writes the environment as the desktop's Save Edit Environment does, and the triangle as a .xtw
 		/// naming it, as SaveTower does; returns the .xtw's path.
 		/// </summary>
 		public static string TowerFile(string Folder)

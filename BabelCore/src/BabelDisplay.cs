@@ -257,7 +257,6 @@ namespace Babel
 			// drawing.
 			float zoomFactor = 1;
 			SolidBrush br = new SolidBrush(Color.WhiteSmoke);
-			SolidBrush redbr = new SolidBrush(Color.Red);
 			Font font = new Font("Arial", 9, FontStyle.Bold);
 
 			//Clear the backgroung
@@ -344,7 +343,6 @@ namespace Babel
 			red.Dispose();
 			yellow.Dispose();
 			br.Dispose();
-			redbr.Dispose();
 			font.Dispose();
 		}
 		
@@ -445,8 +443,8 @@ namespace Babel
 					dragMode = copyMode ? DragMode.Copy : DragMode.Move;
 					dragX = dragY = 0;
 					// OnMouseMove measures the drag in grid steps from this node.
-					mousePosX = (int)Math.Round((double)(mouseX / designGridSize));
-					mousePosY = (int)Math.Round((double)(mouseY / designGridSize));
+					mousePosX = (int)Math.Round(mouseX / designGridSize);
+					mousePosY = (int)Math.Round(mouseY / designGridSize);
 				}
 				else
 					selRectStart = new Point((int)mouseX, (int)mouseY);
@@ -490,13 +488,13 @@ namespace Babel
 				// than a selection.
 				if (selRect.Width < backMargin && selRect.Height < backMargin)	//perform the adding of point or connector
 				{
-					float buf1x = e.X, buf1y = e.Y;
-					TranslateCoords(ref buf1x, ref buf1y);
-					if (buf1x < fullSize.Width && buf1y < fullSize.Height)
+					float mouseX = e.X, mouseY = e.Y;
+					TranslateCoords(ref mouseX, ref mouseY);
+					if (mouseX < fullSize.Width && mouseY < fullSize.Height)
 					{
 						// Rounds to the nearest grid node. Example: with grid size 10, 27 becomes
 						// 3.
-						int x = (int)Math.Round(buf1x / designGridSize), y = (int)Math.Round(buf1y / designGridSize);
+						int x = (int)Math.Round(mouseX / designGridSize), y = (int)Math.Round(mouseY / designGridSize);
 						if (this.EditEnvironment.ActualTool != null)	//making point		
 							if (x != selX || y != selY)
 							{
@@ -549,7 +547,7 @@ namespace Babel
 							switch (Mode)
 							{
 							 case Modes.DeletePointMode:	//deleting point
-									ConnectionPoint point = Tower.FindConnectionPoint(buf1x, buf1y, 10);
+									ConnectionPoint point = Tower.FindConnectionPoint(mouseX, mouseY, 10);
 									if (point != null)
 									{
 									Tower.RemovePoint(point, this);
@@ -559,7 +557,7 @@ namespace Babel
 									}
 								break;
 							 case Modes.DeleteConnectorMode:	//deleting connector
-								Connector connector = Tower.FindConnector(buf1x, buf1y, 10);
+								Connector connector = Tower.FindConnector(mouseX, mouseY, 10);
 								if (connector != null)
 								{
 								Tower.RemoveConnector(connector, this, true);
@@ -655,11 +653,8 @@ namespace Babel
 				  Mode = Modes.ConstPointMode;
 				  break;
 				default:
-					string buffer;
-					buffer = ToolName;
 					// Tool menu texts must contain '('. Everything before it is the tool name.
-					buffer = buffer.Substring(0, buffer.IndexOf("("));
-					this.EditEnvironment.ActualTool = buffer;
+					this.EditEnvironment.ActualTool = ToolName.Substring(0, ToolName.IndexOf("("));
 					selConn = null; //when adding connection
 					break;
 			}
@@ -734,7 +729,7 @@ namespace Babel
 			CalculateMaxHeight();
 			CreateContextMenu();
 			Invalidate();
-			return ActionHistory.Count == 0 ? false : true;
+			return ActionHistory.Count != 0;
 		}
 		return false;
 		}
@@ -779,8 +774,8 @@ namespace Babel
 		}
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
-		Rectangle buf;
-		Connector buf1;
+		Rectangle oldRect;
+		Connector oldSelConn;
 		if (!simulating)
 		{
 		float mouseX = e.X, mouseY = e.Y;
@@ -791,16 +786,16 @@ namespace Babel
 			{
 			if     (mouseX >= 0 && mouseY >= 0 && mouseX < fullSize.Width && mouseY < fullSize.Height)
 			{
-				int midX = (int)Math.Round((double)(mouseX / designGridSize)), midY = (int)Math.Round((double)(mouseY / designGridSize));
-				if (midX != mousePosX || midY != mousePosY)
+				int gridX = (int)Math.Round(mouseX / designGridSize), gridY = (int)Math.Round(mouseY / designGridSize);
+				if (gridX != mousePosX || gridY != mousePosY)
 				{
 					// Invalidates the label area around the old and the new hover node, scaled by
 					// zoom, instead of the whole control.
 					int oldX = (int)(mousePosX * designGridSize * zoom + AutoScrollPosition.X);
 					int oldY = (int)(mousePosY * designGridSize * zoom + AutoScrollPosition.Y);
 					Invalidate(new Rectangle(oldX - 15, oldY - 15, (int)(130 * zoom), (int)(70 * zoom)));
-					mousePosX = midX;
-					mousePosY = midY;
+					mousePosX = gridX;
+					mousePosY = gridY;
 					int newX = (int)(mousePosX * designGridSize * zoom + AutoScrollPosition.X);
 					int newY = (int)(mousePosY * designGridSize * zoom + AutoScrollPosition.Y);
 					Invalidate(new Rectangle(newX - 15, newY - 15, (int)(130 * zoom), (int)(70 * zoom)));
@@ -809,18 +804,18 @@ namespace Babel
 			}
 			else if (Mode == Modes.DeleteConnectorMode)
 			{
-				buf1 = selConn;
+				oldSelConn = selConn;
 				selConn = Tower.FindConnector(mouseX, mouseY, 10);
-				if (selConn != buf1)
+				if (selConn != oldSelConn)
 				{
-					if (buf1 != null) {
+					if (oldSelConn != null) {
 						// Invalidates the bounding boxes of the connectors losing and gaining the
 						// deletion highlight.
 						Invalidate(ReTranslateRect(Rectangle.FromLTRB(
-													(int)Math.Min(buf1.A.State.X - 3, buf1.B.State.X), 
-													(int)Math.Min(buf1.A.State.Y - 3, buf1.B.State.Y), 
-													(int)Math.Max(buf1.A.State.X + 3, buf1.B.State.X), 
-													(int)Math.Max(buf1.A.State.Y + 3, buf1.B.State.Y))));
+													(int)Math.Min(oldSelConn.A.State.X - 3, oldSelConn.B.State.X), 
+													(int)Math.Min(oldSelConn.A.State.Y - 3, oldSelConn.B.State.Y), 
+													(int)Math.Max(oldSelConn.A.State.X + 3, oldSelConn.B.State.X), 
+													(int)Math.Max(oldSelConn.A.State.Y + 3, oldSelConn.B.State.Y))));
 					}
 					if (selConn != null) {
 						Invalidate(ReTranslateRect(Rectangle.FromLTRB(
@@ -840,11 +835,11 @@ namespace Babel
 			{
 				if     (mouseX >= 0 && mouseY >= 0 && mouseX < fullSize.Width && mouseY < fullSize.Height)
 				{
-					int midX = (int)Math.Round((double)(mouseX / designGridSize)), midY = (int)Math.Round((double)(mouseY / designGridSize));
-					if (midX != mousePosX || midY != mousePosY)
+					int gridX = (int)Math.Round(mouseX / designGridSize), gridY = (int)Math.Round(mouseY / designGridSize);
+					if (gridX != mousePosX || gridY != mousePosY)
 					{
 						// Mouse movement is turned into whole grid steps in design units.
-						int changeX = (int)((midX - mousePosX) * designGridSize), changeY = (int)((midY - mousePosY) * designGridSize);
+						int changeX = (int)((gridX - mousePosX) * designGridSize), changeY = (int)((gridY - mousePosY) * designGridSize);
 						bool overflow = false;
 						Rectangle bounds = new Rectangle(0, 0, fullSize.Width, fullSize.Height);
 						// Every endpoint is checked before anything moves, so the selection either
@@ -867,7 +862,7 @@ namespace Babel
 								conn.B.State.X += changeX;
 								conn.B.State.Y += changeY;
 							}
-							mousePosX = midX; mousePosY = midY;
+							mousePosX = gridX; mousePosY = gridY;
 							// The total offset is accumulated for the commit on mouse up.
 							dragX += changeX;
 							dragY += changeY;
@@ -878,17 +873,17 @@ namespace Babel
 			}
 			else
 			{
-				buf = selRect;
+				oldRect = selRect;
 				// The old and new rectangles are each inflated by 1 so that their border lines are
 				// repainted too.
-				buf.Inflate(1, 1);
+				oldRect.Inflate(1, 1);
 				selRect = Rectangle.FromLTRB(Math.Min(selRectStart.X, (int)mouseX), 
 											Math.Min(selRectStart.Y, (int)mouseY), 
 											Math.Max(selRectStart.X, (int)mouseX), 
 											Math.Max(selRectStart.Y, (int)mouseY));
-				Rectangle buf2 = selRect;
-				buf2.Inflate(1, 1);
-				Invalidate(ReTranslateRect(Rectangle.Union(buf, buf2)));
+				Rectangle newRect = selRect;
+				newRect.Inflate(1, 1);
+				Invalidate(ReTranslateRect(Rectangle.Union(oldRect, newRect)));
 			}
 
 			//if the mousepointer moves over the edge of the box scoll it
@@ -929,23 +924,23 @@ namespace Babel
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
 			// Works with the positive scroll position that the setter expects.
-			PointF point = (PointF)AutoScrollPosition;
+			PointF point = AutoScrollPosition;
 			point.X = -point.X;
 			point.Y = -point.Y;
 			PointF oldPoint = point;
 			switch (keyData)
 			{
 				case Keys.Down:
-					point.Y += (float)(designGridSize);
+					point.Y += designGridSize;
 					break;
 				case Keys.Up:
-					point.Y -= (float)(designGridSize);
+					point.Y -= designGridSize;
 					break;
 				case Keys.Left:
-					point.X -= (float)(designGridSize);
+					point.X -= designGridSize;
 					break;
 				case Keys.Right:
-					point.X += (float)(designGridSize);
+					point.X += designGridSize;
 					break;
 				case Keys.PageUp:
 					point.Y -= ClientSize.Height;
@@ -1015,7 +1010,7 @@ namespace Babel
 						
 						// Each separator before the target shifts the index by one, so separators
 						// are never selected.
-						if (ContextMenu.MenuItems[i].Text == "-")	//there are 2 separators, we want to ignore 'em
+						if (ContextMenu.MenuItems[i].Text == "-")
 							value++;
 						}
 					if (value < ContextMenu.MenuItems.Count)
@@ -1026,7 +1021,8 @@ namespace Babel
 		}
 		protected override void WndProc(ref Message m)
 		{
-			// These messages trigger a full repaint before the base handling runs.
+			// WM_HSCROLL (276), WM_VSCROLL (277) and WM_MOUSEWHEEL (522) trigger a full repaint
+			// before the base handling runs.
 			if (m.Msg == 276 || m.Msg == 277 || m.Msg == 522)
 				Invalidate();
 			base.WndProc (ref m);

@@ -8,10 +8,10 @@ namespace Babel
         public static void DrawTower(Graphics g, BabelTower Tower, EditEnvironment EditEnvironment, float Zoom,
             bool ShowMaterials, bool ShowNumbers)
         {
-            Pen p = new Pen(Color.LightBlue);
-            SolidBrush sb = new SolidBrush(Color.Honeydew);
-            SolidBrush c = new SolidBrush(Color.Red);
-            Font f = new Font("Arial", 9, FontStyle.Bold);
+            Pen groundPen = new Pen(Color.LightBlue);
+            SolidBrush numberBrush = new SolidBrush(Color.Honeydew);
+            SolidBrush jointBrush = new SolidBrush(Color.Red);
+            Font numberFont = new Font("Arial", 9, FontStyle.Bold);
 
             if (Tower != null)
             {
@@ -51,7 +51,7 @@ namespace Babel
                 {
                     // Centre a 9-pixel circle on the zoomed ground point, hence the 4-pixel
                     // offset.
-                    g.DrawEllipse(p, (int)(p1.X * Zoom) - 4, (int)(p1.Y * Zoom) - 4, 9, 9);
+                    g.DrawEllipse(groundPen, (int)(p1.X * Zoom) - 4, (int)(p1.Y * Zoom) - 4, 9, 9);
                 }
             }
 
@@ -62,16 +62,16 @@ namespace Babel
                     if (ShowNumbers)
                     {
                         // The label is placed at the zoomed joint, as the dot drawn below it.
-                        g.DrawString(p1.State.ToString() + " M:" + p1.M, f, sb, (int)(p1.State.X * Zoom), (int)(p1.State.Y * Zoom));
+                        g.DrawString(p1.State.ToString() + " M:" + p1.M, numberFont, numberBrush, (int)(p1.State.X * Zoom), (int)(p1.State.Y * Zoom));
                     }
                     // Joints are drawn after struts and ground points so the dots sit on top.
-                    g.FillEllipse(c, (int)(p1.State.X * Zoom) - 1, (int)(p1.State.Y * Zoom) - 1, 3, 3);
+                    g.FillEllipse(jointBrush, (int)(p1.State.X * Zoom) - 1, (int)(p1.State.Y * Zoom) - 1, 3, 3);
                 }
             }
-            p.Dispose();
-            sb.Dispose();
-            c.Dispose();
-            f.Dispose();
+            groundPen.Dispose();
+            numberBrush.Dispose();
+            jointBrush.Dispose();
+            numberFont.Dispose();
         }
     }
 }

@@ -37,7 +37,7 @@ namespace Babel
 		}
 
 		[DllImport("ComputingCore.dll", EntryPoint = "Init")]
-		public static extern void ExtInit(ref float F, ref float G, ref float LowestPoint, int PoinCount, byte[] Points, int ConnectorCount, byte[] Connectors);
+		public static extern void ExtInit(ref float F, ref float G, ref float LowestPoint, int PointCount, byte[] Points, int ConnectorCount, byte[] Connectors);
 		[DllImport("ComputingCore.dll", EntryPoint = "Calculate")]
 		public static extern void ExtCalculate (ref float Step);
 		[DllImport("ComputingCore.dll", EntryPoint = "GetData")]
@@ -76,21 +76,21 @@ namespace Babel
 					bwC.Write (((Connector)this.Connectors[i]).B.No);
 					bwC.Write ((int)((Connector)this.Connectors[i]).MaxP);
 				}
-				float efg=F;
-				float G=2;
+				float Damping=F;
+				float Gravity=G;
 				// The native core receives every point as X, Y, VX, VY, M (floats) plus a pinned
 				// int, 24 bytes each, and every connector as seven 4-byte fields in the order
 				// written above; UpdateData reads back buffers sized on those same strides.
 				// GetBuffer may return a buffer longer than the written data, so the counts passed
 				// here, not the array lengths, bound what the core reads.
-				ExtInit (ref efg, ref G, ref LowestPoint, this.ConnectionPoints.Count, ms.GetBuffer(), this.Connectors.Count, msC.GetBuffer());
+				ExtInit (ref Damping, ref Gravity, ref LowestPoint, this.ConnectionPoints.Count, ms.GetBuffer(), this.Connectors.Count, msC.GetBuffer());
 			}
 		}
 
 		protected void ModifyForces(ConnectionPoint ConnectionPoint)
 		{
-			// Gravity adds 2 per unit of mass to FY; positive Y points downward here.
-			ConnectionPoint.State.FY += 2*ConnectionPoint.M;
+			// Gravity adds G per unit of mass to FY; positive Y points downward here.
+			ConnectionPoint.State.FY += G*ConnectionPoint.M;
 		}
 
 		public PointState CalculateNextState(PointState State, float Mass, float Step)
@@ -305,7 +305,7 @@ namespace Babel
 
 		private float Distance(ConnectionPoint Point, float X, float Y)
 		{
-			return (float)Math.Sqrt((double)((Point.State.X-X)*(Point.State.X-X)+(Point.State.Y-Y)*(Point.State.Y-Y)));
+			return (float)Math.Sqrt((Point.State.X-X)*(Point.State.X-X)+(Point.State.Y-Y)*(Point.State.Y-Y));
 		}
 
 		public ConnectionPoint FindConnectionPoint(float X, float Y, float MaxDistance)

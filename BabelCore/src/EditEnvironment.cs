@@ -140,7 +140,7 @@ namespace Babel
                 t.Serialize(Writer);
             }
             #endregion
-            #region FuleName
+            #region FullName
             Writer.WriteElementString("FullName", FullName);
             #endregion
             Writer.WriteEndElement();
@@ -177,7 +177,6 @@ namespace Babel
         /// <returns>Informace o hledanem typu nebo null.</returns>
         public AvailableToolInfo GetToolByType(Type Type)
         {
-            AvailableToolInfo retValue = null;
             foreach (AvailableToolInfo t in AvailableTools)
             {
                 if (t.ConnectorType == Type)
@@ -185,7 +184,7 @@ namespace Babel
                     return t;
                 }
             }
-            return retValue;
+            return null;
         }
         /// <summary>
         /// Rozhodne jestli je na pozice X,Y konstantni bod.

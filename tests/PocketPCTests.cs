@@ -98,10 +98,21 @@ namespace BabelTests
 		{
 			using (PocketForm form = Forms.Open(new PocketForm("")))
 			{
-				Assert.Equal("http://towergame.example/Babel.aspx", Browser.Opened(() => Private.Click(form, "menuItem1")));
-				Dialogs.Answer(() => Private.Click(form, "menuItem3"), "OK");
+				Assert.Equal("http://towergame.example/Babel.aspx", Browser.Opened(() => Private.Click(form, "menuItemBabelWeb")));
+				Dialogs.Answer(() => Private.Click(form, "menuItemAbout"), "OK");
 				Assert.Equal("About: ", Dialogs.Seen[0]);
 			}
+		}
+
+		[Fact]
+		public void QuitAsksToSaveTheTower()
+		{
+			PocketForm form = Forms.Open(new PocketForm(Data.TowerFile(Data.Folder())));
+			Dialogs.Answer(() => Private.Click(form, "menuItemQuit"), "Cancel");
+			Assert.Equal("Save: Save tower?", Dialogs.Seen[0]);
+			Assert.True(form.Visible);
+			Dialogs.Answer(() => Private.Click(form, "menuItemQuit"), "No");
+			Assert.False(form.Visible);
 		}
 	}
 }

@@ -829,7 +829,7 @@ namespace Babel
 			toolBarButtonZoom.DropDownMenu.MenuItems[MenuZoomIndex].Checked=true;
 			// The item text must be an integer followed by one '%' character, for example "150%"
 			// becomes 150, and 150 / 100 gives a zoom of 1.5.
-			BabelDisplay.Zoom=(int.Parse(((MenuItem)sender).Text.Substring(0,((MenuItem)sender).Text.Length-1))/100.0f);
+			BabelDisplay.Zoom=(int.Parse(mSender.Text.Substring(0,mSender.Text.Length-1))/100.0f);
 		}
 
 		private void menuItemButtonZoom_Click(object sender, System.EventArgs e)

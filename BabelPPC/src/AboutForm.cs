@@ -11,8 +11,8 @@ namespace Babel
 	public class AboutForm : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.PictureBox pictureBox;
-		private System.Windows.Forms.Label label1;
-		private System.Windows.Forms.Label label2;
+		private System.Windows.Forms.Label labelAuthor;
+		private System.Windows.Forms.Label labelDistributor;
 		private System.Windows.Forms.Button buttonOk;
 
 
@@ -39,24 +39,24 @@ namespace Babel
 		{
 			ResourceManager resources = new ResourceManager(typeof(AboutForm));
 			this.pictureBox = new System.Windows.Forms.PictureBox();
-			this.label1 = new System.Windows.Forms.Label();
-			this.label2 = new System.Windows.Forms.Label();
+			this.labelAuthor = new System.Windows.Forms.Label();
+			this.labelDistributor = new System.Windows.Forms.Label();
 			this.buttonOk = new System.Windows.Forms.Button();
 			this.pictureBox.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox.Image")));
 			this.pictureBox.Size = new System.Drawing.Size(240, 168);
 			this.pictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.CenterImage;
-			this.label1.Location = new System.Drawing.Point(8, 176);
-			this.label1.Size = new System.Drawing.Size(232, 16);
-			this.label1.Text = "The Tower of Babel by Marek Nowicki";
-			this.label2.Location = new System.Drawing.Point(8, 192);
-			this.label2.Size = new System.Drawing.Size(232, 32);
-			this.label2.Text = "Distributed via PocketGear www.PocketGear.com";
+			this.labelAuthor.Location = new System.Drawing.Point(8, 176);
+			this.labelAuthor.Size = new System.Drawing.Size(232, 16);
+			this.labelAuthor.Text = "The Tower of Babel by Marek Nowicki";
+			this.labelDistributor.Location = new System.Drawing.Point(8, 192);
+			this.labelDistributor.Size = new System.Drawing.Size(232, 32);
+			this.labelDistributor.Text = "Distributed via PocketGear www.PocketGear.com";
 			this.buttonOk.Location = new System.Drawing.Point(84, 232);
 			this.buttonOk.Text = "OK";
 			this.buttonOk.Click += new System.EventHandler(this.buttonOk_Click);
 			this.Controls.Add(this.buttonOk);
-			this.Controls.Add(this.label2);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.labelDistributor);
+			this.Controls.Add(this.labelAuthor);
 			this.Controls.Add(this.pictureBox);
 			this.Text = "About";
 		}

@@ -115,8 +115,8 @@ namespace Babel
 		private System.Windows.Forms.Timer timerMain;
 		private System.Windows.Forms.MenuItem menuItemMaterials;
 		private System.Windows.Forms.MenuItem menuItemMore;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem3;
+		private System.Windows.Forms.MenuItem menuItemBabelWeb;
+		private System.Windows.Forms.MenuItem menuItemAbout;
 		private System.Windows.Forms.MenuItem menuItemUndo;
 	
 		protected enum SimulationSpeed
@@ -207,8 +207,8 @@ namespace Babel
 			this.openEditEnvironmentFileDialog = new System.Windows.Forms.OpenFileDialog();
 			this.timerMain = new System.Windows.Forms.Timer();
 			this.menuItemMore = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.menuItemBabelWeb = new System.Windows.Forms.MenuItem();
+			this.menuItemAbout = new System.Windows.Forms.MenuItem();
 			this.menuItemUndo = new System.Windows.Forms.MenuItem();
 			this.saveTowerFileDialog.Filter = "Tower files (*.xtw)|*.xtw|All files(*.*)|*.*";
 			this.mainMenu.MenuItems.Add(this.menuItemFile);
@@ -261,13 +261,13 @@ namespace Babel
 			this.openEditEnvironmentFileDialog.Filter = "EditEnvironment files(*.xgr)|*.xgr|All files(*.*)|*.*";
 			this.timerMain.Interval = 200;
 			this.timerMain.Tick += new System.EventHandler(this.timerMain_Tick);
-			this.menuItemMore.MenuItems.Add(this.menuItem1);
-			this.menuItemMore.MenuItems.Add(this.menuItem3);
+			this.menuItemMore.MenuItems.Add(this.menuItemBabelWeb);
+			this.menuItemMore.MenuItems.Add(this.menuItemAbout);
 			this.menuItemMore.Text = "More";
-			this.menuItem1.Text = "Babel Web!!!";
-			this.menuItem1.Click += new System.EventHandler(this.menuItemBabelWeb_Click);
-			this.menuItem3.Text = "&About";
-			this.menuItem3.Click += new System.EventHandler(this.menuItemAbout_Click);
+			this.menuItemBabelWeb.Text = "Babel Web!!!";
+			this.menuItemBabelWeb.Click += new System.EventHandler(this.menuItemBabelWeb_Click);
+			this.menuItemAbout.Text = "&About";
+			this.menuItemAbout.Click += new System.EventHandler(this.menuItemAbout_Click);
 			this.menuItemUndo.Text = "Undo";
 			this.menuItemUndo.Click += new System.EventHandler(this.menuItemUndo_Click);
 			this.ClientSize = new System.Drawing.Size(240, 293);
@@ -628,17 +628,15 @@ namespace Babel
 			// An empty tower closes without asking.
 			if (this.BabelDisplay.Tower.ConnectionPoints.Count > 0) 
 			{
-				int Answer;
-				Answer = (int)MessageBox.Show("Save tower?","Save",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);
-				switch (Answer) 
+				switch (MessageBox.Show("Save tower?","Save",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question)) 
 				{
-					case (int)DialogResult.Yes:
+					case DialogResult.Yes:
 						// This may open the Save As dialog when the tower has no file path.
 						menuItemSave_Click(sender, EventArgs.Empty);
 						break;
-					case (int)DialogResult.No:
+					case DialogResult.No:
 						break;
-					case (int)DialogResult.Cancel:
+					case DialogResult.Cancel:
 						e.Cancel = true;
 						break;
 				}
@@ -670,8 +668,7 @@ namespace Babel
 
 		public static IntPtr LocalAlloc(MemoryAllocFlags uFlags, uint uBytes)
 		{
-			IntPtr returned = IntPtr.Zero;
-			returned = LocalAllocCE(
+			IntPtr returned = LocalAllocCE(
 				(uint)uFlags, uBytes);
 			// Callers never receive IntPtr.Zero. A failed allocation throws instead.
 			if (returned == IntPtr.Zero)

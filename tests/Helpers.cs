@@ -71,6 +71,18 @@ namespace BabelTests
 			Answers.CopyTo(buttons, 1);
 			Dialogs.Answer(() => Private.Click(Form, Item), buttons);
 		}
+
+		/// <summary>
+		/// Quits a form that holds a tower: Cancel in "Save tower?" keeps it open, No closes it.
+		/// </summary>
+		public static void QuitAsksToSaveTheTower(Form Form)
+		{
+			Dialogs.Answer(() => Private.Click(Form, "menuItemQuit"), "Cancel");
+			Assert.Equal("Save: Save tower?", Dialogs.Seen[0]);
+			Assert.True(Form.Visible);
+			Dialogs.Answer(() => Private.Click(Form, "menuItemQuit"), "No");
+			Assert.False(Form.Visible);
+		}
 	}
 
 	/// <summary>
@@ -190,8 +202,8 @@ namespace BabelTests
 		}
 
 		/// <summary>
-		/// Writes the environment as the desktop's Save Edit Environment does, and the triangle as a .xtw
-		/// naming it, as SaveTower does; returns the .xtw's path.
+		/// Writes the environment as the desktop's Save Edit Environment does, and the triangle as a
+		/// .xtw naming it, as SaveTower does; returns the .xtw's path.
 		/// </summary>
 		public static string TowerFile(string Folder)
 		{

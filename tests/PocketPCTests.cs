@@ -107,12 +107,7 @@ namespace BabelTests
 		[Fact]
 		public void QuitAsksToSaveTheTower()
 		{
-			PocketForm form = Forms.Open(new PocketForm(Data.TowerFile(Data.Folder())));
-			Dialogs.Answer(() => Private.Click(form, "menuItemQuit"), "Cancel");
-			Assert.Equal("Save: Save tower?", Dialogs.Seen[0]);
-			Assert.True(form.Visible);
-			Dialogs.Answer(() => Private.Click(form, "menuItemQuit"), "No");
-			Assert.False(form.Visible);
+			Forms.QuitAsksToSaveTheTower(Forms.Open(new PocketForm(Data.TowerFile(Data.Folder()))));
 		}
 	}
 }

@@ -27,6 +27,10 @@ namespace BabelTests
 			{
 				Assert.Empty(Forms.Display(form).Tower.Connectors);
 				Assert.Equal(10, Forms.Display(form).EditEnvironment.FindToolByName("Steel").Count);
+				// A save names the environment given at the start.
+				string saved = Path.Combine(Path.GetDirectoryName(tower), "started.xtw");
+				Forms.ThroughDialog(form, "menuItemSaveAs", "saveTowerFileDialog", saved, "Save");
+				Assert.Contains("<Environment>test.xgr</Environment>", File.ReadAllText(saved));
 			}
 			using (DesktopForm form = Forms.Open(new DesktopForm(Path.ChangeExtension(tower, ".txt"))))
 			{

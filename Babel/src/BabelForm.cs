@@ -600,6 +600,9 @@ namespace Babel
                 System.Xml.XmlTextReader TextReader=new System.Xml.XmlTextReader(EnvironmentStream);
                 TextReader.XmlResolver=null;
                 BabelDisplay.EditEnvironment=EditEnvironment.Deserialize(TextReader);
+                // Recorded so a later save or upload writes this environment's name into
+                // the tower.
+                openEditEnvironmentFileDialog.FileName=EnvironmentPath;
 
                 EnvironmentStream.Close();
 

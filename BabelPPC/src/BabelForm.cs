@@ -297,6 +297,7 @@ namespace Babel
 				// With no resolver, external entities and DTDs named in the file are not fetched.
 				XmlReader.XmlResolver = null;
 				this.BabelDisplay.EditEnvironment = EditEnvironment.Deserialize(XmlReader);
+				openEditEnvironmentFileDialog.FileName = EnvironmentPath;
 				EnvironmentStream.Close();
 				// The tower file names are blanked so a later Save asks for a new path instead of
 				// writing to the previous tower's file.
